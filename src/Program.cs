@@ -159,7 +159,7 @@ class Program
                     // This substring is the profile folder that OpenBrowser passes as
                     // --user-data-dir, so any Edge or Chrome process started with that profile
                     // counts as the window. Change both places together.
-                    if (line.IndexOf("MideLor\\window", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                    if (line.IndexOf(Path.Combine("MideLor", "window"), StringComparison.OrdinalIgnoreCase) >= 0) return true;
                 }
             }
         }
@@ -188,7 +188,8 @@ class Program
                 // MainModule throws for processes this launcher cannot inspect, such as other
                 // users' or other-bitness processes. Those are skipped by the empty catch.
                 string exe = p.MainModule.FileName ?? "";
-                if (exe.IndexOf("\\KeyBridge Platform\\node\\node.exe", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (exe.IndexOf(Path.DirectorySeparatorChar + Path.Combine("KeyBridge Platform", "node", "node.exe"),
+                                StringComparison.OrdinalIgnoreCase) >= 0)
                 { p.Kill(); p.WaitForExit(3000); }
             }
             catch { }
