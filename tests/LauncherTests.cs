@@ -21,7 +21,7 @@ public class LauncherTests : IDisposable
         programs = Path.Combine(temp, "programs");
         data = Path.Combine(temp, "data");
         string built = AppDomain.CurrentDomain.BaseDirectory;
-        foreach (string file in new[] { "KeyBridgePlatform.exe", "System.Management.dll", "node/node.exe", "src/server.js" })
+        foreach (string file in new[] { "KeyBridgePlatform", "KeyBridgePlatform.exe", "System.Management.dll", "node/node.exe", "src/server.js" })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(app, file)));
             File.Copy(Path.Combine(built, file), Path.Combine(app, file));
@@ -30,9 +30,9 @@ public class LauncherTests : IDisposable
 
     public void Dispose()
     {
-        // Every process a test made names the temporary folder in its command line.
-        Run("pkill", "-KILL -f " + temp);
-        Until(() => Node(temp) == null, 5);
+        // Every process a test made names the temporary folder in its command line. A launcher
+        // killed while it starts the browser can leave that child behind, so this repeats.
+        Until(() => Run("pkill", "-KILL -f " + temp) == "" && Run("pgrep", "-f " + temp) == "", 5);
         Directory.Delete(temp, true);
     }
 
@@ -161,7 +161,7 @@ public class LauncherTests : IDisposable
 
     Process Launch()
     {
-        return Start("mono", "\"" + Path.Combine(app, "KeyBridgePlatform.exe") + "\"");
+        return Start(Path.Combine(app, "KeyBridgePlatform"), "\"" + Path.Combine(app, "KeyBridgePlatform.exe") + "\"");
     }
 
     Process Start(string file, string args, string port = null)
