@@ -31,8 +31,7 @@ namespace System.Management
                     string name = File.ReadAllText(Path.Combine(dir, "comm")).TrimEnd('\n');
                     if (!names.Contains(name, StringComparer.OrdinalIgnoreCase)) continue;
                     string line = File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' ').TrimEnd();
-                    found.Add(new ManagementObject(new Dictionary<string, object> {
-                        { "Name", name }, { "CommandLine", line }, { "ProcessId", uint.Parse(Path.GetFileName(dir)) } }));
+                    found.Add(new ManagementObject(new Dictionary<string, object> { { "CommandLine", line } }));
                 }
                 catch (IOException) { }   // the process ended while it was read
             }
