@@ -32,7 +32,7 @@ public class LauncherTests : IDisposable
     {
         // Every process a test made names the temporary folder in its command line. A launcher
         // killed while it starts the browser can leave that child behind, so this repeats.
-        Until(() => Run("pkill", "-KILL -f " + temp) == "" && Run("pgrep", "-f " + temp) == "", 5);
+        Until(() => { Run("pkill", "-KILL -f " + temp); return Run("pgrep", "-f " + temp) == ""; }, 5);
         Directory.Delete(temp, true);
     }
 
