@@ -33,7 +33,7 @@ class Program
         // the Node computer; a second copy just opens the window and leaves.
         bool firstCopy = !OtherLauncher();
 
-        Process node_process = null;
+        Process nodeProcess = null;
         if (PageIsOpen())
         {
             // A KeyBridge Platform computer is already running. Reuse it: start no
@@ -44,7 +44,7 @@ class Program
             // Stop Node computers left running from an installed copy, so the
             // new one gets port 47323.
             StopBrokenCopies();
-            try { node_process = StartNode(dir, node, script); }
+            try { nodeProcess = StartNode(dir, node, script); }
             catch (Exception ex)
             { MessageBox.Show("KeyBridge Platform did not start. " + ex.Message, "KeyBridge Platform"); return; }
 
@@ -52,7 +52,7 @@ class Program
             {
                 // The server just started is stopped first, then any installed copy that may still
                 // hold the port.
-                KillNode(node_process);
+                KillNode(nodeProcess);
                 StopBrokenCopies();
                 MessageBox.Show("KeyBridge Platform did not open. Double-click the shortcut again.",
                                 "KeyBridge Platform");
@@ -67,17 +67,17 @@ class Program
         if (!firstCopy) return;
         if (!WaitForWindow())
         {
-            KillNode(node_process);
+            KillNode(nodeProcess);
             StopBrokenCopies();
             MessageBox.Show("KeyBridge Platform did not open. Double-click the shortcut again.",
                             "KeyBridge Platform");
             return;
         }
         while (WindowOpen()) Thread.Sleep(500);
-        // When an already-running server was reused, node_process is null and KillNode does
+        // When an already-running server was reused, nodeProcess is null and KillNode does
         // nothing. Only StopBrokenCopies can stop that server, and only if it runs from an
         // installed folder.
-        KillNode(node_process);
+        KillNode(nodeProcess);
         StopBrokenCopies();
     }
 
