@@ -43,7 +43,7 @@ class Program
         {
             // Stop Node computers left running from an installed copy, so the
             // new one gets port 47323.
-            StopBrokenCopies();
+            StopInstalledCopies();
             try { nodeProcess = StartNode(dir, node, script); }
             catch (Exception ex)
             { MessageBox.Show("KeyBridge Platform did not start. " + ex.Message, "KeyBridge Platform"); return; }
@@ -53,7 +53,7 @@ class Program
                 // The server just started is stopped first, then any installed copy that may still
                 // hold the port.
                 KillNode(nodeProcess);
-                StopBrokenCopies();
+                StopInstalledCopies();
                 MessageBox.Show("KeyBridge Platform did not open. Double-click the shortcut again.",
                                 "KeyBridge Platform");
                 return;
@@ -68,17 +68,17 @@ class Program
         if (!WaitForWindow())
         {
             KillNode(nodeProcess);
-            StopBrokenCopies();
+            StopInstalledCopies();
             MessageBox.Show("KeyBridge Platform did not open. Double-click the shortcut again.",
                             "KeyBridge Platform");
             return;
         }
         while (WindowOpen()) Thread.Sleep(500);
         // When an already-running server was reused, nodeProcess is null and KillNode does
-        // nothing. Only StopBrokenCopies can stop that server, and only if it runs from an
+        // nothing. Only StopInstalledCopies can stop that server, and only if it runs from an
         // installed folder.
         KillNode(nodeProcess);
-        StopBrokenCopies();
+        StopInstalledCopies();
     }
 
     /// Start the Node computer hidden.
@@ -179,7 +179,7 @@ class Program
     }
 
     /// Stop Node computers running from an installed KeyBridge Platform folder.
-    static void StopBrokenCopies()
+    static void StopInstalledCopies()
     {
         foreach (Process p in Process.GetProcessesByName("node"))
         {
