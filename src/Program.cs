@@ -8,9 +8,9 @@ using System.Windows.Forms;
 
 /// The KeyBridge Platform launcher.
 ///
-/// Double-clicking the shortcut runs this. It starts the Node computer in the
+/// Double-clicking the shortcut runs this. It starts the Node server in the
 /// background, then opens the screen as its own window. When that window
-/// closes, the Node computer stops too.
+/// closes, the Node server stops too.
 class Program
 {
     [STAThread]
@@ -30,18 +30,18 @@ class Program
         }
 
         // Only the first copy of the launcher watches the window and stops
-        // the Node computer; a second copy just opens the window and leaves.
+        // the Node server; a second copy just opens the window and leaves.
         bool firstCopy = !OtherLauncher();
 
         Process nodeProcess = null;
         if (PageIsOpen())
         {
-            // A KeyBridge Platform computer is already running. Reuse it: start no
+            // A KeyBridge Platform server is already running. Reuse it: start no
             // second one (it would collide on port 47323).
         }
         else
         {
-            // Stop Node computers left running from an installed copy, so the
+            // Stop Node servers left running from an installed copy, so the
             // new one gets port 47323.
             StopInstalledCopies();
             try { nodeProcess = StartNode(dir, node, script); }
@@ -63,7 +63,7 @@ class Program
         OpenBrowser("http://127.0.0.1:47323/");
 
         // Keep the launcher open while the KeyBridge window is open. When it
-        // closes, stop the Node computer.
+        // closes, stop the Node server.
         if (!firstCopy) return;
         if (!WaitForWindow())
         {
@@ -81,7 +81,7 @@ class Program
         StopInstalledCopies();
     }
 
-    /// Start the Node computer hidden.
+    /// Start the Node server hidden.
     static Process StartNode(string dir, string node, string script)
     {
         var info = new ProcessStartInfo();
@@ -97,7 +97,7 @@ class Program
         return Process.Start(info);
     }
 
-    /// Wait until the Node computer is answering on its page.
+    /// Wait until the Node server is answering on its page.
     static bool WaitForPage()
     {
         // 50 tries 200 ms apart, each try taking up to 800 ms, gives the server roughly 10 to 50
@@ -167,7 +167,7 @@ class Program
         return false;
     }
 
-    /// Stop the Node computer this launcher started, if it is still running.
+    /// Stop the Node server this launcher started, if it is still running.
     static void KillNode(Process process)
     {
         try
@@ -178,7 +178,7 @@ class Program
         catch { }
     }
 
-    /// Stop Node computers running from an installed KeyBridge Platform folder.
+    /// Stop Node servers running from an installed KeyBridge Platform folder.
     static void StopInstalledCopies()
     {
         foreach (Process p in Process.GetProcessesByName("node"))
