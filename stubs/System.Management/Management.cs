@@ -21,7 +21,7 @@ namespace System.Management
             if (!Regex.IsMatch(query, @"\bFROM\s+Win32_Process\b", RegexOptions.IgnoreCase))
                 throw new NotSupportedException(query);
             var names = Regex.Matches(query, @"\bName\s*=\s*'([^']*)'", RegexOptions.IgnoreCase)
-                .Cast<Match>().Select(m => m.Groups[1].Value);
+                .Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             var found = new List<ManagementObject>();
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
